@@ -1,0 +1,11 @@
+namespace LanriDor.Contracts;
+
+public record TrackEditDto(
+    string Title,
+    string Artist,
+    string Album,
+    int Year,
+    string Comment,
+    string ArtistMusicBrainzId,
+    string AlbumMusicBrainzId,
+    byte[] Artwork);
