@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using LanriDor.Common;
 using Serilog.Core;
 using Tmds.DBus.Protocol;
 using EventArgs = System.EventArgs;

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using LanriDor.Common;
 
 namespace LanriDor.Player.Services;
 
@@ -11,7 +10,7 @@ public class PlaybackStateService : IPlaybackStateService
     public PlaybackStateService(ILibraryService library) => this.library = library;
 
     /// <inheritdoc />
-    public async Task<(int TrackId, double Position)?> LoadAsync(int? collectionId = null)
+    public async Task<(int trackId, double position)?> LoadAsync(int? collectionId = null)
     {
         var playback = await library.GetPlaybackAsync(collectionId);
         // Nothing stored for that collection comes back as null, not as a track to start from

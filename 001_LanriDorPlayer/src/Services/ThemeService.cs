@@ -1,6 +1,5 @@
 using System;
 using Avalonia;
-using LanriDor.Player.Models;
 using System.Text.RegularExpressions;
 using Avalonia.Styling;
 

@@ -10,7 +10,6 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LanriDor.Common;
 using LanriDor.Contracts;
 using LanriDor.Player.Services;
 

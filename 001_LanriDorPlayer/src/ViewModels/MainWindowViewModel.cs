@@ -1328,7 +1328,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// Runs the scan on the server and shows each step's report, then reads the library again.
     /// Pressed while a scan is running, it stops it.
     /// </summary>
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task Rescan()
     {
         // Pressed again, the run stops where it is and what it has fetched is kept.

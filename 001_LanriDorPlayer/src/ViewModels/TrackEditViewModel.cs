@@ -9,7 +9,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using LanriDor.Common;
 using LanriDor.Contracts;
 using LanriDor.Player.Services;
 

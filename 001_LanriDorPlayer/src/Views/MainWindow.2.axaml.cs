@@ -12,11 +12,11 @@ public partial class MainWindow : Window
     private static Control BuildTitleTemplate()
     {
         var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         return title;
     }
 
-    private static Control BuildSongTemplate(bool showTitleTip)
+    private static Control BuildSongTemplate(string namePath, bool showTitleTip)
     {
         // The star middle column takes the width the two Auto columns leave, so a long title is
         // trimmed with an ellipsis instead of pushing the count out of the row.
@@ -58,11 +58,11 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(songTitle, 1);
-        songTitle.Bind(TextBlock.TextProperty, new Binding("SongTitle"));
+        songTitle.Bind(TextBlock.TextProperty, new Binding(namePath));
         // The tip repeats the full title, which the ellipsis may hide.
         if (showTitleTip)
         {
-            songTitle.Bind(ToolTip.TipProperty, new Binding("SongTitle"));
+            songTitle.Bind(ToolTip.TipProperty, new Binding(namePath));
         }
         grid.Children.Add(songTitle);
 
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(8, 0, 0, 0)
         };
         Grid.SetColumn(count, 2);
-        count.Bind(TextBlock.TextProperty, new Binding("Count"));
+        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
         count.Classes.Add("count");
         count.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("SecondaryFontSize"));
         grid.Children.Add(count);

@@ -8,10 +8,10 @@ namespace LanriDor.Player.Views;
 
 public partial class MainWindow : Window
 {
-    private static Control BuildTrackRow()
+    private static Control BuildAlbumRow()
     {
-        // The middle star column takes the leftover width, so long titles and artists trim with an
-        // ellipsis and the duration stays at the right.
+        // The middle star column takes the leftover width, so long titles and subtitles trim with an
+        // ellipsis and the count stays at the right.
         var grid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -29,7 +29,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(coverBorder, 0);
-        // This themed brush shows when a track has no cover, and the resource observable reapplies
+        // This themed brush shows when an album has no cover, and the resource observable reapplies
         // it when the theme changes.
         coverBorder.Bind(Border.BackgroundProperty, coverBorder.GetResourceObservable("TransportBackgroundBrush"));
 
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
             Opacity = 0.55
         };
-        artist.Bind(TextBlock.TextProperty, new Binding("Artist"));
+        artist.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         artist.Bind(TextBlock.FontSizeProperty, artist.GetResourceObservable("SecondaryFontSize"));
         textPanel.Children.Add(artist);
 
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(6, 0, 10, 0)
         };
         Grid.SetColumn(duration, 2);
-        duration.Bind(TextBlock.TextProperty, new Binding("Duration"));
+        duration.Bind(TextBlock.TextProperty, new Binding("CountText"));
         duration.Bind(TextBlock.FontSizeProperty, duration.GetResourceObservable("SecondaryFontSize"));
         grid.Children.Add(duration);
 

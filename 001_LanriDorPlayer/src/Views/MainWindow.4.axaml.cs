@@ -25,11 +25,11 @@ public partial class MainWindow : Window
         {
             var button = new Button();
             button.Classes.Add("star");
-            button.Bind(ContentControl.ContentProperty, new Binding("DisplayText"));
-            button.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+            button.Bind(ContentControl.ContentProperty, new Binding("Glyph"));
+            button.Bind(ToolTip.TipProperty, new Binding("Tip"));
             // The button's DataContext is the star item, so the command is taken from the
             // enclosing ListBox's DataContext instead.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.ActivateStarCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.RateCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -53,9 +53,9 @@ public partial class MainWindow : Window
                 Width = 140.0,
                 Spacing = 2.0
             };
-            // The "!" negates the value, so "missing" is applied only while WoofEnabled is false.
-            card.BindClass("missing", new Binding("!WoofEnabled"), null);
-            card.BindClass("playing", new Binding("IsRevealed"), null);
+            // The "!" negates the value, so "missing" is applied only while Exists is false.
+            card.BindClass("missing", new Binding("!Exists"), null);
+            card.BindClass("playing", new Binding("IsPlaying"), null);
 
             // ClipToBounds crops the image to the rounded corners, and 128 fits inside the
             // 140-wide card.
@@ -69,44 +69,44 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0.0, 0.0, 0.0, 6.0)
             };
             // The background is resource-bound so it follows resource changes, and it shows
-            // through while CoverBitmap is null.
+            // through while Cover is null.
             cover.Bind(Border.BackgroundProperty, cover.GetResourceObservable("TransportBackgroundBrush"));
             var coverImage = new Image();
-            coverImage.Bind(Image.SourceProperty, new Binding("CoverBitmap"));
+            coverImage.Bind(Image.SourceProperty, new Binding("Cover"));
             // UniformToFill fills the square and crops non-square art rather than letterboxing it.
             coverImage.Stretch = Stretch.UniformToFill;
             cover.Child = coverImage;
             card.Children.Add(cover);
 
             var title = new TextBlock();
-            title.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
             title.FontWeight = FontWeight.SemiBold;
             title.TextTrimming = TextTrimming.CharacterEllipsis;
             // The tooltip repeats the full text because the ellipsis trimming may cut it off.
-            title.Bind(ToolTip.TipProperty, new Binding("DisplayText"));
+            title.Bind(ToolTip.TipProperty, new Binding("Title"));
             card.Children.Add(title);
 
             var sourcePath = new TextBlock();
-            sourcePath.Bind(TextBlock.TextProperty, new Binding("SourcePath"));
+            sourcePath.Bind(TextBlock.TextProperty, new Binding("ArtistName"));
             sourcePath.TextTrimming = TextTrimming.CharacterEllipsis;
-            sourcePath.Bind(ToolTip.TipProperty, new Binding("SourcePath"));
+            sourcePath.Bind(ToolTip.TipProperty, new Binding("ArtistName"));
             card.Children.Add(sourcePath);
 
             var label = new TextBlock();
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("AlbumTitle"));
             label.Opacity = 0.6;
             label.Bind(TextBlock.FontSizeProperty, label.GetResourceObservable("SecondaryFontSize"));
             label.TextTrimming = TextTrimming.CharacterEllipsis;
-            label.Bind(ToolTip.TipProperty, new Binding("Label"));
+            label.Bind(ToolTip.TipProperty, new Binding("AlbumTitle"));
             card.Children.Add(label);
 
             var tags = new ItemsControl();
-            tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
+            tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("StarRow"));
             tags.HorizontalAlignment = HorizontalAlignment.Center;
             tags.Margin = new Thickness(0.0, 2.0, 0.0, 0.0);
-            // Tags are laid out in a single horizontal row built by Build_10.
+            // The stars are laid out in a single horizontal row built by Build_10.
             tags.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_10(serviceProvider));
-            tags.ItemTemplate = new FuncDataTemplate<StarViewModel>((_, _) => (Control)Build_11(serviceProvider));
+            tags.ItemTemplate = new FuncDataTemplate<StarViewModel>((_, _) => (Control)Build_7(serviceProvider));
             card.Children.Add(tags);
 
             return card;

@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using LanriDor.Contracts;
 using LanriDor.Player.ViewModels;
 
 namespace LanriDor.Player.Views;
@@ -13,6 +15,15 @@ public partial class MainWindow : Window
 	public MainWindow()
 	{
 		InitializeComponent();
+
+		// The lists' templates are built in code; each builder binds the names of its list's items.
+		CollectionsBox.ItemTemplate = new FuncDataTemplate<CollectionDto>((_, _) => BuildTitleTemplate());
+		VolumesList.ItemTemplate = new FuncDataTemplate<VolumeViewModel>((_, _) => BuildSongTemplate("Title", false));
+		ArtistsList.ItemTemplate = new FuncDataTemplate<ArtistViewModel>((_, _) => BuildSongTemplate("Name", true));
+		AlbumsList.ItemTemplate = new FuncDataTemplate<AlbumViewModel>((_, _) => BuildAlbumRow());
+		TracksList.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => BuildTrackTableRow());
+		TracksGrid.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_8(null!));
+		TracksGrid.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => (Control)XamlClosure_3.Build_9(null!));
 
 		// Tunnel routing sees the press before the slider handles it.
 		SeekSlider.AddHandler(InputElement.PointerPressedEvent,

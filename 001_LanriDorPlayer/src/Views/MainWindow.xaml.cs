@@ -13,13 +13,8 @@ namespace LanriDor.Player.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     // One row of the track list: play marker, number, title, artist, album, length, year, stars and row actions.
-    private static Control BuildTrackRow()
+    private static Control BuildTrackTableRow()
     {
         // Nine columns, indexed 0 to 8 by the children below. Title, artist and album split the
         // leftover width 2:3:2.
@@ -27,8 +22,8 @@ public partial class MainWindow : Window
         {
             ColumnDefinitions = new ColumnDefinitions("22,56,2*,3*,2*,60,48,94,54")
         };
-        // The row gets the missing class when FileExists is false.
-        row.BindClass("missing", new Binding("!FileExists"), null);
+        // The row gets the missing class when the file is not on disk.
+        row.BindClass("missing", new Binding("!Exists"), null);
         row.BindClass("playing", new Binding("IsPlaying"), null);
 
         var playMarker = new TextBlock
@@ -41,10 +36,10 @@ public partial class MainWindow : Window
         playMarker.Bind(Visual.IsVisibleProperty, new Binding("IsPlaying"));
         row.Children.Add(playMarker);
 
-        row.Children.Add(CreateCell(1, "TrackNumber", false, false));
+        row.Children.Add(CreateCell(1, "Number", false, false));
         row.Children.Add(CreateCell(2, "Title", true, true));
-        row.Children.Add(CreateCell(3, "Artist", true, true));
-        row.Children.Add(CreateCell(4, "Album", true, true));
+        row.Children.Add(CreateCell(3, "ArtistName", true, true));
+        row.Children.Add(CreateCell(4, "AlbumTitle", true, true));
 
         var duration = new TextBlock
         {
@@ -53,19 +48,19 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 10, 0)
         };
         Grid.SetColumn(duration, 5);
-        duration.Bind(TextBlock.TextProperty, new Binding("Duration"));
+        duration.Bind(TextBlock.TextProperty, new Binding("DurationText"));
         row.Children.Add(duration);
 
-        row.Children.Add(CreateCell(6, "Year", false, false));
+        row.Children.Add(CreateCell(6, "YearText", false, false));
 
         var stars = new ItemsControl
         {
             VerticalAlignment = VerticalAlignment.Center,
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildStarsPanel()),
-            ItemTemplate = new FuncDataTemplate<StarViewModel>((_, _) => BuildStarItem())
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_6(null!)),
+            ItemTemplate = new FuncDataTemplate<StarViewModel>((_, _) => (Control)XamlClosure_3.Build_7(null!))
         };
         Grid.SetColumn(stars, 7);
-        stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stars"));
+        stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("StarRow"));
         row.Children.Add(stars);
 
         var actions = new StackPanel
@@ -75,7 +70,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(actions, 8);
-        actions.Bind(Visual.IsVisibleProperty, FromTrackList("IsEditMode"));
+        actions.Bind(Visual.IsVisibleProperty, FromTrackList("CanCurate"));
         // U+FE0E asks for text presentation, so the glyph is not drawn as a colored emoji.
         actions.Children.Add(CreateRowButton("✎\uFE0E", "Edit this track", "EditTrackCommand"));
         actions.Children.Add(CreateRowButton("✖\uFE0E", "Delete this track", "DeleteTrackCommand"));
@@ -118,7 +113,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The row's DataContext is the track, so IsEditMode and the commands come from the DataContext
+    /// The row's DataContext is the track, so CanCurate and the commands come from the DataContext
     /// of the nearest ListBox ancestor. Outside a ListBox these bindings have no source.
     /// </summary>
     private static Binding FromTrackList(string path) => new Binding("DataContext." + path)
