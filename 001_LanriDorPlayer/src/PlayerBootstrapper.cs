@@ -33,6 +33,9 @@ public static class PlayerBootstrapper
         services.AddSingleton<IFontService, FontService>();
         services.AddSingleton<MainWindowViewModel>();
         serviceProvider = services.BuildServiceProvider();
+        // The client is made now, so a missing server address stops the start here, where Main
+        // reports it, rather than inside the window's start-up.
+        serviceProvider.GetRequiredService<IApiClient>();
     }
 
     public static void Shutdown()
