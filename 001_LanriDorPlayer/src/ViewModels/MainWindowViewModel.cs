@@ -1157,7 +1157,7 @@ public partial class MainWindowViewModel : ObservableObject
         // again.
         var covers = Artists.ToDictionary(artist => artist.Id, artist => artist.Cover);
         var selectedId = SelectedArtist?.Id;
-        var artists = await library.GetArtistsAsync(null);
+        var artists = await library.GetArtistsAsync(SelectedCollection?.Id);
         isSortingArtists = true;
         try
         {
