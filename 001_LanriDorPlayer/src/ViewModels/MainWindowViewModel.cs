@@ -1194,8 +1194,10 @@ public partial class MainWindowViewModel : ObservableObject
             // deleted.
             if (PlayingTrack?.Track.Id == track.Track.Id) Stop();
             var moved = await library.DeleteTrackAsync(track.Track.Id);
-            // A track may have moved in from the overflow, so the library is read again.
+            // A track may have moved in from the overflow, so the library is read again. The tracks
+            // are read once more and awaited, so their count does not overwrite the status below.
             await LoadAsync();
+            await LoadTracksAsync();
             Status = moved > 0
                 ? "Deleted — one track moved up from the overflow to take its place"
                 : $"Deleted — nothing in the overflow fits volume {volume}, so it is a track short";
@@ -1364,6 +1366,7 @@ public partial class MainWindowViewModel : ObservableObject
             var result = await library.RunAsync(new Progress<RunProgressDto>(OnRunProgress), scanCancellation.Token);
             ShowSteps(result);
             await LoadAsync();
+            await LoadTracksAsync();
             // The library is read again before the title is set, so the lists are current once the
             // report says finished.
             ShowReport(result.Cancelled ? "Scan stopped" : "Scan finished");
