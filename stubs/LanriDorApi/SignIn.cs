@@ -17,9 +17,6 @@ public sealed class SignIn(StandInSettings settings, ILogger<SignIn> logger)
     /// <summary>The last code this stand-in made, for a test to sign in with.</summary>
     public string? LastCode { get; private set; }
 
-    /// <summary>The last code any stand-in in this process made.</summary>
-    public static string? LastIssued { get; private set; }
-
     /// <summary>
     /// Makes a code for the listener the address belongs to and prints it. An address nobody has
     /// gets no code, and the caller is told nothing different.
@@ -37,7 +34,7 @@ public sealed class SignIn(StandInSettings settings, ILogger<SignIn> logger)
         var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
         lock (gate)
             codes[key] = (code, listener, DateTimeOffset.UtcNow.AddMinutes(settings.CodeMinutes));
-        LastCode = LastIssued = code;
+        LastCode = code;
         Console.WriteLine($"Sign-in code for {listener.DisplayName} <{destination.Trim()}>: {code}");
     }
 
