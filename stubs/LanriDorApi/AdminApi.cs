@@ -1,5 +1,6 @@
 // Stand-in for the LanriDor API server: the paths only an administrator may use.
 using LanriDor.Contracts;
+using LanriDor.Models;
 
 namespace LanriDor.ApiStandIn;
 
@@ -51,7 +52,7 @@ public static class AdminApi
             }
         });
 
-        // The stand-in moves no track up to take the place of the one deleted.
+        // The first spare track that fits takes the place a track of a volume leaves.
         admin.MapDelete("tracks/{id:int}", (int id, Library library) =>
         {
             if (library.Find(id) is not { } track)
@@ -65,7 +66,9 @@ public static class AdminApi
                 return Results.Problem(detail: $"Unable to delete {track.FileName}: {error.Message}");
             }
             library.Forget(id);
-            return Results.Ok(new DeleteResultDto(0));
+            var moved = track.Collection.Shape == CollectionShapes.Volumes && track.Volume is >= 1 and <= LanriDorVolume.VolumeCount
+                && library.Spares(track.Collection, track.Volume).Any(spare => library.MoveUp(spare, track.Volume, track.Number));
+            return Results.Ok(new DeleteResultDto(moved ? 1 : 0));
         });
     }
 

@@ -155,6 +155,43 @@ public sealed class Library(StandInSettings settings, ILogger<Library> logger)
         return Read(track.Collection, track.Path);
     }
 
+    /// <summary>
+    /// The spare tracks of a collection shaped by volumes — those on a volume past
+    /// <see cref="LanriDorVolume.VolumeCount"/> — that fit the volume, being by an artist with no
+    /// track on it yet. Lowest volume first, then lowest number.
+    /// </summary>
+    public List<Track> Spares(CollectionSettings collection, int volume)
+    {
+        var artists = Tracks(track => track.Collection == collection && track.Volume == volume).Select(track => track.ArtistId).ToHashSet();
+        return Tracks(track => track.Collection == collection && track.Volume > LanriDorVolume.VolumeCount && !artists.Contains(track.ArtistId))
+            .OrderBy(track => track.Volume)
+            .ToList();
+    }
+
+    /// <summary>
+    /// Moves a spare track up into a volume: its album becomes the volume's title and its track
+    /// number the place it takes, and the file is read again. False when the file cannot be written.
+    /// </summary>
+    public bool MoveUp(Track spare, int volume, int number)
+    {
+        try
+        {
+            using (var file = TagLib.File.Create(spare.Path))
+            {
+                file.Tag.Album = LanriDorVolume.Title(volume);
+                file.Tag.Track = (uint)number;
+                file.Save();
+            }
+            Read(spare.Collection, spare.Path);
+            return true;
+        }
+        catch (Exception error) when (Unreadable(error))
+        {
+            logger.LogWarning("Unable to move {Path} up into volume {Volume}: {Message}", spare.Path, volume, error.Message);
+            return false;
+        }
+    }
+
     /// <summary>What TagLibSharp or the file system throws for a file that cannot be read.</summary>
     public static bool Unreadable(Exception error) =>
         error is IOException or UnauthorizedAccessException or TagLib.CorruptFileException or TagLib.UnsupportedFormatException;

@@ -1,11 +1,12 @@
-// Stand-in for the LanriDor API server: the jobs an admin can start — the rescan and the attention sweep.
+// Stand-in for the LanriDor API server: the jobs an admin can start — the rescan with the fill, and the attention sweep.
 using System.Text.RegularExpressions;
 using LanriDor.Contracts;
+using LanriDor.Models;
 
 namespace LanriDor.ApiStandIn;
 
 /// <summary>
-/// The rescan (api/run) and the attention sweep (api/attention), each pausing
+/// The rescan and the fill (api/run) and the attention sweep (api/attention), each pausing
 /// <see cref="StandInSettings.JobDelayMs"/> over every file.
 /// </summary>
 public sealed partial class LibraryJobs(Library library, StandInSettings settings)
@@ -16,8 +17,9 @@ public sealed partial class LibraryJobs(Library library, StandInSettings setting
     /// <summary>
     /// Reads the folders again: a file not known before is added, a known one is skipped (read
     /// again if it was written since), one that cannot be read fails. Tracks whose files are gone
-    /// are dropped once the whole scan has run. Only the scan is done: filling, list and album
-    /// repairs and artist pictures need online services, so their results stay null.
+    /// are dropped once the whole scan has run. Then the short volumes are filled from the
+    /// overflow (<see cref="FillAsync"/>). List and album repairs and artist pictures need online
+    /// services, so their results stay null.
     /// </summary>
     public async Task<RunResultDto> RunAsync(Action<RunProgressDto> report, CancellationToken cancellation)
     {
@@ -59,9 +61,67 @@ public sealed partial class LibraryJobs(Library library, StandInSettings setting
         }
 
         var result = new RunResultDto(Scan: new ScanResultDto(added, skipped, failed, cancelled), Cancelled: cancelled);
+        if (!cancelled)
+        {
+            var fill = await FillAsync(report, cancellation);
+            result = result with { Fill = fill, Cancelled = fill.Cancelled };
+        }
         // The finished steps ride on a last progress report too, as the contract allows.
         report(new RunProgressDto(step, done, files.Count, string.Empty, result));
         return result;
+    }
+
+    /// <summary>
+    /// Each volume from 1 to <see cref="LanriDorVolume.VolumeCount"/> of each collection shaped by
+    /// volumes that holds fewer than <see cref="LanriDorVolume.TrackCount"/> tracks, lowest first,
+    /// takes the spare tracks that fit into the numbers of its range that none of its tracks has,
+    /// until it is complete or nothing fits. A file that cannot be written counts as failed.
+    /// </summary>
+    private async Task<FillResultDto> FillAsync(Action<RunProgressDto> report, CancellationToken cancellation)
+    {
+        const string step = "Fill";
+        var volumes = settings.Collections.Where(collection => collection.Shape == CollectionShapes.Volumes)
+            .SelectMany(collection => Enumerable.Range(1, LanriDorVolume.VolumeCount).Select(volume => (collection, volume)))
+            .ToList();
+        int moved = 0, failed = 0, done = 0;
+        try
+        {
+            foreach (var (collection, volume) in volumes)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                var held = library.Tracks(track => track.Collection == collection && track.Volume == volume);
+                var free = new Queue<int>(Enumerable.Range((volume - 1) * LanriDorVolume.TrackCount + 1, LanriDorVolume.TrackCount)
+                    .Except(held.Select(track => track.Number)));
+                var count = held.Count;
+                // A spare by an artist moved up just now no longer fits.
+                var placed = new HashSet<int>();
+                foreach (var spare in library.Spares(collection, volume))
+                {
+                    if (count >= LanriDorVolume.TrackCount || free.Count == 0)
+                        break;
+                    if (placed.Contains(spare.ArtistId))
+                        continue;
+                    await PauseAsync(cancellation);
+                    if (library.MoveUp(spare, volume, free.Peek()))
+                    {
+                        free.Dequeue();
+                        placed.Add(spare.ArtistId);
+                        count++;
+                        moved++;
+                    }
+                    else
+                    {
+                        failed++;
+                    }
+                }
+                report(new RunProgressDto(step, ++done, volumes.Count, $"{collection.Name}: {LanriDorVolume.Title(volume)}"));
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            return new FillResultDto(moved, failed, true);
+        }
+        return new FillResultDto(moved, failed, false);
     }
 
     /// <summary>

@@ -34,10 +34,12 @@ public sealed class Server : IAsyncDisposable
     public StandInSettings Settings => App.Services.GetRequiredService<StandInSettings>();
     public string Code => App.Services.GetRequiredService<SignIn>().LastCode!;
 
-    public static async Task<Server> StartAsync(int jobDelayMs = 0, Action<WebApplication>? extra = null)
+    /// <summary>Starts on the library below, with what <paramref name="library"/> adds to it.</summary>
+    public static async Task<Server> StartAsync(int jobDelayMs = 0, Action<WebApplication>? extra = null, Action<Server>? library = null)
     {
         var server = new Server();
         server.MakeLibrary();
+        library?.Invoke(server);
         var settings = Path.Combine(server.Root, "standin.json");
         File.WriteAllText(settings, $$"""
             { "CacheSeconds": 60, "JobDelayMs": {{jobDelayMs}}, "CodeMinutes": 10, "TokenDays": 30,

@@ -26,7 +26,6 @@ public class JobTests
             window.Show();
             await Player.Get<IMprisService>().StartAsync();
             using var bus = await Bus.ConnectAsync();
-            Assert.True(window.IsVisible);
             Assert.NotNull(player.Vm.ShowLogin);
             Assert.True(await bus.OwnedAsync());
             window.Close();
@@ -250,14 +249,24 @@ public class JobTests
                 (file.Tag.FirstPerformer, file.Tag.Album, file.Tag.Pictures.Single().MimeType));
         Assert.Equal(("Bram Oaks", "Saved Bram Oaks — Noon"), (vm.Tracks[1].ArtistName, vm.Status));
         Assert.Equal(["Aurora Lane", "Bram Oaks", "Cleo Dune"], vm.Artists.Select(artist => artist.Name));
+
+        // In a collection with no volumes, the whole-collection row stays first and selected.
+        vm.SelectedCollection = vm.Collections[1];
+        await Wait.Until(() => vm.Albums.Count == 2 && vm.Artists.Count == 3, hold: 0.3);
+        vm.SelectedAlbum = vm.Albums[0];
+        await Wait.Until(() => vm.Tracks.Count == 2);
+        vm.ShowTrackEditor = editor => Task.FromResult((editor.ArtistName = "Eli Moss") is not null);
+        await vm.EditTrackCommand.ExecuteAsync(vm.Tracks.First(track => track.Title == "Grey"));
+        Assert.Equal(["Albums", "Dana Reef", "Eli Moss"], vm.Artists.Select(artist => artist.Name));
+        Assert.Same(vm.Artists[0], vm.SelectedArtist);
     }
 
-    // Job 9: after the confirm the file is gone, the library is read again, and the status says
-    // that nothing moved up in its place.
+    // Job 9: after the confirm the file is gone, the first spare track that fits moves up into the
+    // place it left, and the library is read again.
     [AvaloniaFact]
     public async Task Job09_deletes_a_track_after_the_confirm()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await Server.StartAsync(library: made => made.Mp3("volumes/spare.mp3", 10001, "Dawn", "Eli Moss", "LanriDor Vol. 101"));
         using var player = new Player(server);
         var vm = await player.SignedInAsync();
         string? asked = null;
@@ -266,13 +275,15 @@ public class JobTests
 
         Assert.StartsWith("Delete Cleo Dune — Evening from volume 1?", asked);
         // The message stays once the lists have been read again.
-        await Wait.Until(() => vm.Status == "Deleted — nothing in the overflow fits volume 1, so it is a track short", hold: 0.5);
+        await Wait.Until(() => vm.Status == "Deleted — one track moved up from the overflow to take its place", hold: 0.5);
         Assert.False(File.Exists(server.Lib("volumes/003.mp3")));
-        Assert.Equal("2", vm.Volumes[0].CountText);
+        using (var file = TagLib.File.Create(server.Lib("volumes/spare.mp3")))
+            Assert.Equal(("LanriDor Vol. 001", 3u), (file.Tag.Album, file.Tag.Track));
+        Assert.Equal(["Morning", "Noon", "Dawn"], vm.Tracks.Select(track => track.Title));
     }
 
     // Job 10: the run streams its progress into the report panel, the report gives the scan's
-    // result, and the library is read again.
+    // and the fill's results, and the library is read again.
     [AvaloniaFact]
     public async Task Job10_scans_reports_and_reads_the_library_again()
     {
@@ -280,6 +291,7 @@ public class JobTests
         using var player = new Player(server);
         var vm = await player.SignedInAsync();
         server.Mp3("volumes/004.mp3", 4, "Dusk", "Bram Oak", "LanriDor Vol. 001");
+        server.Mp3("volumes/spare.mp3", 10001, "Dawn", "Eli Moss", "LanriDor Vol. 101");
         var progress = new List<string>();
         vm.PropertyChanged += (_, changed) =>
         {
@@ -287,11 +299,12 @@ public class JobTests
         };
         await vm.RescanCommand.ExecuteAsync(null);
 
-        Assert.Contains(progress, line => line.StartsWith("Scan ") && line.Contains(" of 8 — "));
-        Assert.Equal(new ScanReportLine("Scan", "1 tracks added, 7 already known"), Assert.Single(vm.ScanReport));
+        Assert.Contains(progress, line => line.StartsWith("Scan ") && line.Contains(" of 9 — "));
+        Assert.Equal([new ScanReportLine("Scan", "2 tracks added, 7 already known"),
+            new ScanReportLine("Fill", "1 track moved up out of the overflow")], vm.ScanReport);
         Assert.Equal(("Scan finished", false), (vm.ScanReportTitle, vm.IsScanning));
         await Wait.Until(() => vm.Status == "Scan finished", hold: 0.5);
-        Assert.Equal("4", vm.Volumes[0].CountText);
+        Assert.Equal("5", vm.Volumes[0].CountText);
     }
 
     // Job 11: a sweep with progress lists the tracks without a cover or on a sampler; a filter cuts

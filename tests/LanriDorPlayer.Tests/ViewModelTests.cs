@@ -150,6 +150,22 @@ public class ViewModelTests
         Assert.Equal("Morning", vm.PlayingTrack?.Title);
     }
 
+    // A spare track by an artist already on the volume does not fit it: nothing moves up, and the
+    // status says the volume is a track short.
+    [AvaloniaFact]
+    public async Task Delete_moves_up_no_spare_track_by_an_artist_already_on_the_volume()
+    {
+        await using var server = await Server.StartAsync(library: made => made.Mp3("volumes/spare.mp3", 10001, "Dawn", "Aurora Lane", "LanriDor Vol. 101"));
+        using var player = new Player(server);
+        var vm = await player.SignedInAsync();
+        vm.Confirm = _ => Task.FromResult(true);
+        await vm.DeleteTrackCommand.ExecuteAsync(vm.Tracks[2]);
+
+        await Wait.Until(() => vm.Status == "Deleted — nothing in the overflow fits volume 1, so it is a track short", hold: 0.5);
+        using var file = TagLib.File.Create(server.Lib("volumes/spare.mp3"));
+        Assert.Equal(("LanriDor Vol. 101", 10001u), (file.Tag.Album, file.Tag.Track));
+    }
+
     // Pressed again, the scan stops the run on the server; a run already going when the player
     // starts is followed until it ends.
     [AvaloniaFact]

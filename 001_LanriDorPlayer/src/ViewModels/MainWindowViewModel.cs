@@ -1169,6 +1169,8 @@ public partial class MainWindowViewModel : ObservableObject
                 Artists.Add(shown);
             }
             SortArtists();
+            if (!HasVolumes && SelectedCollection is { } chosen)
+                Artists.Insert(0, new ArtistViewModel(new ArtistDto(0, chosen.Name, chosen.TrackCount)));
             SelectedArtist = Artists.FirstOrDefault(artist => artist.Id == selectedId);
         }
         finally
