@@ -92,12 +92,11 @@ public sealed partial class LibraryJobs(Library library, StandInSettings setting
                 var held = library.Tracks(track => track.Collection == collection && track.Volume == volume);
                 var free = new Queue<int>(Enumerable.Range((volume - 1) * LanriDorVolume.TrackCount + 1, LanriDorVolume.TrackCount)
                     .Except(held.Select(track => track.Number)));
-                var count = held.Count;
                 // A spare by an artist moved up just now no longer fits.
                 var placed = new HashSet<int>();
                 foreach (var spare in library.Spares(collection, volume))
                 {
-                    if (count >= LanriDorVolume.TrackCount || free.Count == 0)
+                    if (held.Count + placed.Count >= LanriDorVolume.TrackCount || free.Count == 0)
                         break;
                     if (placed.Contains(spare.ArtistId))
                         continue;
@@ -106,7 +105,6 @@ public sealed partial class LibraryJobs(Library library, StandInSettings setting
                     {
                         free.Dequeue();
                         placed.Add(spare.ArtistId);
-                        count++;
                         moved++;
                     }
                     else
