@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -7,6 +8,7 @@ using LanriDor.Player;
 using LanriDor.Player.Services;
 using LanriDor.Player.ViewModels;
 using LanriDor.Player.Views;
+using Microsoft.AspNetCore.Builder;
 using Tmds.DBus.Protocol;
 
 namespace LanriDor.Tests;
@@ -49,8 +51,8 @@ public class JobTests
         Assert.StartsWith("LanriDor Player could not start: No server address is set.", error.ToString());
     }
 
-    // Job 2: no stored session → the dialog: address, code, signed in; the next run takes the
-    // stored session up without asking.
+    // Job 2: no stored session → the dialog: address, code, signed in; a run that cannot reach the
+    // server keeps the stored session, and the next run takes it up without asking.
     [AvaloniaFact]
     public async Task Job02_signs_in_with_a_code_and_the_next_run_takes_the_session_up()
     {
@@ -71,6 +73,12 @@ public class JobTests
             };
             Assert.True(await player.Vm.ConnectAsync());
             Assert.True(player.Vm.CanCurate);
+        }
+        // An unreachable server says so and keeps the stored session for the next run.
+        using (var offline = new Player(null, configHome: home))
+        {
+            Assert.False(await offline.Vm.ConnectAsync());
+            Assert.Contains("could not be reached", offline.Vm.Status);
         }
         using (var again = new Player(server, configHome: home))
         {
@@ -141,7 +149,7 @@ public class JobTests
     }
 
     // Job 5: the place is saved on play and on stop; the next run resumes it, and coming back to
-    // a collection cues its last place, paused.
+    // a collection cues its last place, paused, and Play goes on from there.
     [AvaloniaFact]
     public async Task Job05_resumes_where_it_was_left_and_cues_a_collections_place()
     {
@@ -167,6 +175,9 @@ public class JobTests
         await Wait.Until(() => again.Albums.Count == 2 && again.Artists.Count == 3, hold: 0.3);
         again.SelectedCollection = again.Collections[0];
         await Wait.Until(() => again.PlayingTrack?.Title == left && again.IsPaused);
+        again.PlayPauseCommand.Execute(null);
+        await Wait.Until(() => !again.IsPaused);
+        Assert.Equal("⏸\uFE0E", again.PlayPauseGlyph);
     }
 
     // Job 6: stars saved to the server (the set star clears), read back per collection; the floor
@@ -308,12 +319,20 @@ public class JobTests
     }
 
     // Job 11: a sweep with progress lists the tracks without a cover or on a sampler; a filter cuts
-    // the view; editing a row saves it and marks it handled.
+    // the view; a cover that does not come in time says so; editing a row saves it and marks it handled.
     [AvaloniaFact]
     public async Task Job11_sweeps_filters_and_edits_what_needs_attention()
     {
-        await using var server = await Server.StartAsync(jobDelayMs: 20);
+        var coverHeld = false;
+        await using var server = await Server.StartAsync(jobDelayMs: 20, extra: app => app.Use(async (context, next) =>
+        {
+            if (coverHeld && context.Request.Path.Value!.EndsWith("/cover")) await Task.Delay(3000);
+            await next(context);
+        }));
         using var player = new Player(server);
+        // A short wait for the server, so that a cover held back times out.
+        ((HttpClient)typeof(ApiClient).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(Player.Get<IApiClient>())!).Timeout = TimeSpan.FromSeconds(2);
         var vm = await player.SignedInAsync();
         AttentionViewModel? attention = null;
         vm.ShowAttention = shown => attention = shown;
@@ -331,6 +350,10 @@ public class JobTests
         attention.ShowNoCover = false;
         var row = Assert.Single(attention.Filtered);
         attention.ShowTrackEditor = editor => Task.FromResult((editor.Title = "Hit Song") is not null);
+        coverHeld = true;
+        await attention.EditCommand.ExecuteAsync(row);
+        Assert.StartsWith("Kon de track niet ophalen: ", attention.Status);
+        coverHeld = false;
         await attention.EditCommand.ExecuteAsync(row);
         Assert.Equal(("Hit Song", true), (row.Title, row.IsHandled));
         using var file = TagLib.File.Create(server.Lib("albums/a3.mp3"));
@@ -338,11 +361,18 @@ public class JobTests
     }
 
     // Job 12: over MPRIS the desktop reads what plays, pauses it, skips to the next, sets the
-    // volume, and hears PropertiesChanged as playback changes.
+    // volume, and hears PropertiesChanged as playback changes; a seek back before the duration is
+    // known starts the track from the top.
     [AvaloniaFact]
     public async Task Job12_desktop_media_controls_drive_the_player()
     {
-        await using var server = await Server.StartAsync();
+        // The tags and the stream come late, so the first track's duration is not known at once.
+        await using var server = await Server.StartAsync(extra: app => app.Use(async (context, next) =>
+        {
+            if (context.Request.Path.Value!.EndsWith("/tags") || context.Request.Path.Value.EndsWith("/stream"))
+                await Task.Delay(1500);
+            await next(context);
+        }));
         using var player = new Player(server);
         var vm = await player.SignedInAsync();
         await Player.Get<IMprisService>().StartAsync();
@@ -350,6 +380,8 @@ public class JobTests
 
         vm.PlayTrackCommand.Execute(vm.Tracks[0]);
         Assert.Equal("Playing", (await bus.GetAsync("PlaybackStatus")).GetString());
+        await bus.CallAsync("Seek", "x", -10_000_000L);
+        await Wait.Until(() => vm.Position > 0.1);
         var metadata = (await bus.GetAsync("Metadata")).GetDictionary<string, VariantValue>();
         Assert.Equal("Morning", metadata["xesam:title"].GetString());
         await bus.CallAsync("Pause");

@@ -87,7 +87,6 @@ public class ApiClient : IApiClient, IDisposable
         catch (Exception exception)
         {
             logger.Debug("Unable to take up the stored session: " + Cause(exception));
-            Forget();
             throw new ApiException($"{client.BaseAddress} could not be reached: {Cause(exception)}");
         }
 

@@ -227,8 +227,9 @@ public partial class AttentionViewModel : ObservableObject
     {
         if (row is null || ShowTrackEditor is null) return;
 
-        // Fetch the track fresh from the server, with its full tags.
+        // Fetch the track fresh from the server, with its full tags and its cover.
         TrackViewModel track;
+        Bitmap? fetchedCover;
         try
         {
             // The row holds only the attention fields, so the full track is fetched again by id.
@@ -240,12 +241,13 @@ public partial class AttentionViewModel : ObservableObject
             TagDto? tags = await library.GetTrackTagsAsync(fresh.Id);
             // Without tags, duration, year and comment keep whatever TrackViewModel starts with.
             if (tags is not null) { track.Duration = tags.Duration; track.Year = tags.Year; track.Comment = tags.Comment; }
+            fetchedCover = await library.GetTrackCoverAsync(row.Track.TrackId);
         }
         catch (Exception ex) { Status = "Kon de track niet ophalen: " + ex.Message; return; }
 
         var editor = new TrackEditViewModel(track, library)
         {
-            Cover = await library.GetTrackCoverAsync(row.Track.TrackId),
+            Cover = fetchedCover,
         };
         try
         {

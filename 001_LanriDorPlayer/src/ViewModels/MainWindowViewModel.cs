@@ -78,9 +78,9 @@ public partial class MainWindowViewModel : ObservableObject
     private void SeekTo(double seconds)
     {
         if (PlayingTrack is null) return;
-        // With no known duration the upper bound is the request itself, so only a negative time is
-        // clamped. With a 240 s track, 300 becomes 240.
-        Position = Math.Clamp(seconds, 0, Duration > 0 ? Duration : seconds);
+        // With no known duration the upper bound is the request itself, or 0 for a negative one, so
+        // only a negative time is clamped. With a 240 s track, 300 becomes 240.
+        Position = Math.Clamp(seconds, 0, Duration > 0 ? Duration : Math.Max(seconds, 0));
         playback.Seek(Position);
         PublishToDesktop();
     }
@@ -451,7 +451,14 @@ public partial class MainWindowViewModel : ObservableObject
             foreach (var album in Albums.ToList())
             {
                 if (generation != albumGeneration) return;
-                album.Cover = await library.GetAlbumCoverAsync(album.Id);
+                var cover = await library.GetAlbumCoverAsync(album.Id);
+                // The albums were released and replaced while it was fetched; nothing else will hold it.
+                if (generation != albumGeneration)
+                {
+                    cover?.Dispose();
+                    return;
+                }
+                album.Cover = cover;
             }
         }
         catch (Exception e)
@@ -532,8 +539,11 @@ public partial class MainWindowViewModel : ObservableObject
         SelectedAlbum = null;
         SelectedArtist = null;
         SelectedVolume = null;
-        // The covers are taken before the rows go; after Clear they could not be released.
+        // The covers are taken before the rows go, and the album cover loop is stopped; after Clear
+        // they could not be released.
         ReleaseCovers(Tracks);
+        ++albumGeneration;
+        ReleaseAlbumCovers(Albums);
         Tracks.Clear();
         Albums.Clear();
         Artists.Clear();
@@ -1074,7 +1084,17 @@ public partial class MainWindowViewModel : ObservableObject
         }
 
         // The cover is loaded for the editor only, and released in the finally below.
-        var editor = new TrackEditViewModel(track, library) { Cover = await library.GetTrackCoverAsync(track.Track.Id) };
+        TrackEditViewModel editor;
+        try
+        {
+            editor = new TrackEditViewModel(track, library) { Cover = await library.GetTrackCoverAsync(track.Track.Id) };
+        }
+        catch (Exception e)
+        {
+            logger.Error(e, e.Message);
+            Status = "Unable to read the track's cover: " + e.Message;
+            return;
+        }
         try
         {
             await EditTrackAsync(track, editor);
@@ -1487,7 +1507,7 @@ public partial class MainWindowViewModel : ObservableObject
         ClearPlaying();
         track.IsPlaying = true;
         PlayingTrack = track;
-        IsPlaying = !paused;
+        IsPlaying = true;
         IsPaused = paused;
         Position = startPosition;
         Duration = track.Duration;
