@@ -238,9 +238,20 @@ public class JobTests
     [AvaloniaFact]
     public async Task Job08_edits_a_track_and_the_file_row_and_artists_follow()
     {
-        await using var server = await Server.StartAsync();
+        // The list's tags come late: an edit made before they do keeps the file's year and comment.
+        var tagsHeld = true;
+        await using var server = await Server.StartAsync(extra: app => app.Use(async (context, next) =>
+        {
+            if (tagsHeld && context.Request.Path.Value!.EndsWith("/tags")) await Task.Delay(1500);
+            await next(context);
+        }));
         using var player = new Player(server);
         var vm = await player.SignedInAsync();
+        vm.ShowTrackEditor = editor => Task.FromResult((editor.Title = "Morning Light") is not null);
+        await vm.EditTrackCommand.ExecuteAsync(vm.Tracks[0]);
+        using (var file = TagLib.File.Create(server.Lib("volumes/001.mp3")))
+            Assert.Equal(("Morning Light", 1999u, "first light"), (file.Tag.Title, file.Tag.Year, file.Tag.Comment));
+        tagsHeld = false;
         string? found = null;
         vm.ShowTrackEditor = async editor =>
         {

@@ -1083,16 +1083,19 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        // The cover is loaded for the editor only, and released in the finally below.
+        // The cover is loaded for the editor only, and released in the finally below. The tags are
+        // read again, as the list's own read may not have come in, and the save writes them all.
         TrackEditViewModel editor;
         try
         {
+            TagDto? tags = await library.GetTrackTagsAsync(track.Track.Id);
+            if (tags is not null) { track.Duration = tags.Duration; track.Year = tags.Year; track.Comment = tags.Comment; }
             editor = new TrackEditViewModel(track, library) { Cover = await library.GetTrackCoverAsync(track.Track.Id) };
         }
         catch (Exception e)
         {
             logger.Error(e, e.Message);
-            Status = "Unable to read the track's cover: " + e.Message;
+            Status = "Unable to read the track: " + e.Message;
             return;
         }
         try
