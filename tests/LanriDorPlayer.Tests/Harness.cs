@@ -101,6 +101,14 @@ public sealed class Server : IAsyncDisposable
         file.Save();
     }
 
+    /// <summary>Holds back each request whose path <paramref name="held"/> picks, for the time given.</summary>
+    public static Action<WebApplication> Holding(Func<string, bool> held, int milliseconds) =>
+        app => app.Use(async (context, next) =>
+        {
+            if (held(context.Request.Path.Value!)) await Task.Delay(milliseconds);
+            await next(context);
+        });
+
     /// <summary>How many requests for the path reached the stand-in.</summary>
     public int Requests(string path) => Log.Count(entry => entry.Path == "/" + path);
 

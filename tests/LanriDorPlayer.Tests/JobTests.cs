@@ -8,7 +8,6 @@ using LanriDor.Player;
 using LanriDor.Player.Services;
 using LanriDor.Player.ViewModels;
 using LanriDor.Player.Views;
-using Microsoft.AspNetCore.Builder;
 using Tmds.DBus.Protocol;
 
 namespace LanriDor.Tests;
@@ -240,11 +239,7 @@ public class JobTests
     {
         // The list's tags come late: an edit made before they do keeps the file's year and comment.
         var tagsHeld = true;
-        await using var server = await Server.StartAsync(extra: app => app.Use(async (context, next) =>
-        {
-            if (tagsHeld && context.Request.Path.Value!.EndsWith("/tags")) await Task.Delay(1500);
-            await next(context);
-        }));
+        await using var server = await Server.StartAsync(extra: Server.Holding(path => tagsHeld && path.EndsWith("/tags"), 1500));
         using var player = new Player(server);
         var vm = await player.SignedInAsync();
         vm.ShowTrackEditor = editor => Task.FromResult((editor.Title = "Morning Light") is not null);
@@ -335,11 +330,8 @@ public class JobTests
     public async Task Job11_sweeps_filters_and_edits_what_needs_attention()
     {
         var coverHeld = false;
-        await using var server = await Server.StartAsync(jobDelayMs: 20, extra: app => app.Use(async (context, next) =>
-        {
-            if (coverHeld && context.Request.Path.Value!.EndsWith("/cover")) await Task.Delay(3000);
-            await next(context);
-        }));
+        await using var server = await Server.StartAsync(jobDelayMs: 20,
+            extra: Server.Holding(path => coverHeld && path.EndsWith("/cover"), 3000));
         using var player = new Player(server);
         // A short wait for the server, so that a cover held back times out.
         ((HttpClient)typeof(ApiClient).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance)!
@@ -378,12 +370,8 @@ public class JobTests
     public async Task Job12_desktop_media_controls_drive_the_player()
     {
         // The tags and the stream come late, so the first track's duration is not known at once.
-        await using var server = await Server.StartAsync(extra: app => app.Use(async (context, next) =>
-        {
-            if (context.Request.Path.Value!.EndsWith("/tags") || context.Request.Path.Value.EndsWith("/stream"))
-                await Task.Delay(1500);
-            await next(context);
-        }));
+        await using var server = await Server.StartAsync(
+            extra: Server.Holding(path => path.EndsWith("/tags") || path.EndsWith("/stream"), 1500));
         using var player = new Player(server);
         var vm = await player.SignedInAsync();
         await Player.Get<IMprisService>().StartAsync();
