@@ -65,16 +65,16 @@ public partial class MainWindow : Window
 
         grid.Children.Add(textPanel);
 
-        var duration = new TextBlock
+        var count = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
             Opacity = 0.55,
             Margin = new Thickness(6, 0, 10, 0)
         };
-        Grid.SetColumn(duration, 2);
-        duration.Bind(TextBlock.TextProperty, new Binding("CountText"));
-        duration.Bind(TextBlock.FontSizeProperty, duration.GetResourceObservable("SecondaryFontSize"));
-        grid.Children.Add(duration);
+        Grid.SetColumn(count, 2);
+        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        count.Bind(TextBlock.FontSizeProperty, count.GetResourceObservable("SecondaryFontSize"));
+        grid.Children.Add(count);
 
         return grid;
     }

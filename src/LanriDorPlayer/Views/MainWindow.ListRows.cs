@@ -9,14 +9,14 @@ namespace LanriDor.Player.Views;
 
 public partial class MainWindow : Window
 {
-    private static Control BuildTitleTemplate()
+    private static Control BuildCollectionItem()
     {
-        var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("Name"));
-        return title;
+        var name = new TextBlock();
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        return name;
     }
 
-    private static Control BuildSongTemplate(string namePath, bool showTitleTip)
+    private static Control BuildCoverRow(string namePath, bool showNameTip)
     {
         // The star middle column takes the width the two Auto columns leave, so a long title is
         // trimmed with an ellipsis instead of pushing the count out of the row.
@@ -52,19 +52,19 @@ public partial class MainWindow : Window
         coverBorder.Child = cover;
         grid.Children.Add(coverBorder);
 
-        var songTitle = new TextBlock
+        var name = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        Grid.SetColumn(songTitle, 1);
-        songTitle.Bind(TextBlock.TextProperty, new Binding(namePath));
+        Grid.SetColumn(name, 1);
+        name.Bind(TextBlock.TextProperty, new Binding(namePath));
         // The tip repeats the full title, which the ellipsis may hide.
-        if (showTitleTip)
+        if (showNameTip)
         {
-            songTitle.Bind(ToolTip.TipProperty, new Binding(namePath));
+            name.Bind(ToolTip.TipProperty, new Binding(namePath));
         }
-        grid.Children.Add(songTitle);
+        grid.Children.Add(name);
 
         var count = new TextBlock
         {

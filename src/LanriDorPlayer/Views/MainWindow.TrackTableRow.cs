@@ -56,8 +56,8 @@ public partial class MainWindow : Window
         var stars = new ItemsControl
         {
             VerticalAlignment = VerticalAlignment.Center,
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_6(null!)),
-            ItemTemplate = new FuncDataTemplate<StarViewModel>((_, _) => (Control)XamlClosure_3.Build_7(null!))
+            ItemsPanel = new FuncTemplate<Panel?>(BuildStarsPanel),
+            ItemTemplate = new FuncDataTemplate<StarViewModel>((_, _) => BuildStarButton())
         };
         Grid.SetColumn(stars, 7);
         stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("StarRow"));

@@ -17,13 +17,13 @@ public partial class MainWindow : Window
 		InitializeComponent();
 
 		// The lists' templates are built in code; each builder binds the names of its list's items.
-		CollectionsBox.ItemTemplate = new FuncDataTemplate<CollectionDto>((_, _) => BuildTitleTemplate());
-		VolumesList.ItemTemplate = new FuncDataTemplate<VolumeViewModel>((_, _) => BuildSongTemplate("Title", false));
-		ArtistsList.ItemTemplate = new FuncDataTemplate<ArtistViewModel>((_, _) => BuildSongTemplate("Name", true));
+		CollectionsBox.ItemTemplate = new FuncDataTemplate<CollectionDto>((_, _) => BuildCollectionItem());
+		VolumesList.ItemTemplate = new FuncDataTemplate<VolumeViewModel>((_, _) => BuildCoverRow("Title", false));
+		ArtistsList.ItemTemplate = new FuncDataTemplate<ArtistViewModel>((_, _) => BuildCoverRow("Name", true));
 		AlbumsList.ItemTemplate = new FuncDataTemplate<AlbumViewModel>((_, _) => BuildAlbumRow());
 		TracksList.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => BuildTrackTableRow());
-		TracksGrid.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_8(null!));
-		TracksGrid.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => (Control)XamlClosure_3.Build_9(null!));
+		TracksGrid.ItemsPanel = new FuncTemplate<Panel?>(BuildTrackGridPanel);
+		TracksGrid.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => BuildTrackCard());
 
 		// Tunnel routing sees the press before the slider handles it.
 		SeekSlider.AddHandler(InputElement.PointerPressedEvent,
