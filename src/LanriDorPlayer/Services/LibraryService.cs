@@ -9,7 +9,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     private readonly IApiClient _api = api;
 
     public const int VolumeImageWidth = 96;
-    public const int VolumePanelWidth = 512;    // equal to cover width
+    public const int VolumePanelWidth = CoverWidth;
     private const int CoverWidth = 512;
     private const int BackdropWidth = 1280;
     private const int TrackCoverWidth = 160;

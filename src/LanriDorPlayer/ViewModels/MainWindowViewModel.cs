@@ -184,8 +184,8 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// Before any collection is chosen, the library counts as laid out in volumes.
     /// </summary>
-    public bool HasVolumes => SelectedCollection is null || SelectedCollection.Shape == "volumes";
-    public bool HasAlbums => SelectedCollection?.Shape == "albums";
+    public bool HasVolumes => SelectedCollection is null || SelectedCollection.Shape == CollectionShapes.Volumes;
+    public bool HasAlbums => SelectedCollection?.Shape == CollectionShapes.Albums;
     public string AlbumHeader => SelectedArtist is { IsWholeCollection: false } artist ? artist.Name : "Albums";
     public bool ShowGridTrackButtons => IsGridView && CanCurate;
     public string MinimumStarsText => MinimumStars > 0 ? $"{MinimumStars}+" : "all";
@@ -279,7 +279,7 @@ public partial class MainWindowViewModel : ObservableObject
             // artist.
             SortArtists();
             if (!HasVolumes && SelectedCollection is { } chosen)
-                Artists.Insert(0, new ArtistViewModel(new ArtistDto(0, chosen.Name, chosen.TrackCount)));
+                Artists.Insert(0, new ArtistViewModel(new ArtistDto(ArtistViewModel.WholeCollection, chosen.Name, chosen.TrackCount)));
             SelectedArtist = Artists.FirstOrDefault(artist => artist.Id == selectedArtistId) ?? Artists.FirstOrDefault();
             // Not awaited; the pictures fill in while the lists are used.
             LoadVolumeCoversAsync();
@@ -490,7 +490,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             // A snapshot, since the volumes can be reloaded while a picture is being fetched.
             foreach (var volume in Volumes.ToList())
-                volume.Cover = await library.GetVolumeImageAsync(volume.Number, 96);
+                volume.Cover = await library.GetVolumeImageAsync(volume.Number, LibraryService.VolumeImageWidth);
         }
         catch (Exception e)
         {
@@ -515,7 +515,7 @@ public partial class MainWindowViewModel : ObservableObject
                 if (artist.Cover is not null) continue;
                 // The whole-collection row shows the collection's own image.
                 artist.Cover = artist.IsWholeCollection
-                    ? SelectedCollection is { } collection ? await library.GetCollectionImageAsync(collection.Id, 64) : null
+                    ? SelectedCollection is { } collection ? await library.GetCollectionImageAsync(collection.Id, LibraryService.ArtistImageWidth) : null
                     : await library.GetArtistImageAsync(artist.Id);
             }
         }
@@ -647,7 +647,7 @@ public partial class MainWindowViewModel : ObservableObject
             var tracks = albumId is { } album
                 ? await library.GetAlbumTracksAsync(album, collectionId)
                 : artistView
-                    ? artistId == 0 && collectionId is { } whole
+                    ? artistId == ArtistViewModel.WholeCollection && collectionId is { } whole
                         ? await library.GetCollectionTracksAsync(whole)
                         : await library.GetArtistTracksAsync(artistId, collectionId)
                     : await library.GetVolumeTracksAsync(volumeNumber, collectionId);
@@ -674,7 +674,7 @@ public partial class MainWindowViewModel : ObservableObject
                 ? library.GetAlbumTagsAsync(albumTags, collectionId)
                 : !artistView
                     ? library.GetVolumeTagsAsync(volumeNumber, collectionId)
-                    : artistId == 0 && collectionId is { } wholeTags
+                    : artistId == ArtistViewModel.WholeCollection && collectionId is { } wholeTags
                         ? library.GetCollectionTagsAsync(wholeTags)
                         : library.GetArtistTagsAsync(artistId, collectionId);
             // Not awaited: the rows show at once and the tags and covers fill in after.
@@ -820,10 +820,10 @@ public partial class MainWindowViewModel : ObservableObject
         Bitmap? bitmap = IsArtistView
             ? SelectedArtist is { } artist
                 ? artist.IsWholeCollection
-                    ? SelectedCollection is { } collection ? await library.GetCollectionImageAsync(collection.Id, 512) : null
-                    : await library.GetArtistPortraitAsync(artist.Id, 512)
+                    ? SelectedCollection is { } collection ? await library.GetCollectionImageAsync(collection.Id, LibraryService.VolumePanelWidth) : null
+                    : await library.GetArtistPortraitAsync(artist.Id, LibraryService.VolumePanelWidth)
                 : null
-            : SelectedVolume is { } volume ? await library.GetVolumeImageAsync(volume.Number, 512) : null;
+            : SelectedVolume is { } volume ? await library.GetVolumeImageAsync(volume.Number, LibraryService.VolumePanelWidth) : null;
         if (generation != panelCoverGeneration)
         {
             bitmap?.Dispose();
@@ -1024,7 +1024,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         // Programmatic picks made under isChoosingCollection, and null, are ignored.
         if (value is null || isChoosingCollection) return;
-        IsArtistView = value.Shape != "volumes";
+        IsArtistView = value.Shape != CollectionShapes.Volumes;
         OnPropertyChanged(nameof(LeftGlyph));
         OnPropertyChanged(nameof(LeftTip));
         // The old collection is stopped and emptied before the new one is loaded and cued.
@@ -1193,7 +1193,7 @@ public partial class MainWindowViewModel : ObservableObject
             }
             SortArtists();
             if (!HasVolumes && SelectedCollection is { } chosen)
-                Artists.Insert(0, new ArtistViewModel(new ArtistDto(0, chosen.Name, chosen.TrackCount)));
+                Artists.Insert(0, new ArtistViewModel(new ArtistDto(ArtistViewModel.WholeCollection, chosen.Name, chosen.TrackCount)));
             SelectedArtist = Artists.FirstOrDefault(artist => artist.Id == selectedId);
         }
         finally
@@ -1343,10 +1343,10 @@ public partial class MainWindowViewModel : ObservableObject
         if (star is null) return;
         var track = star.Track;
         // Clicking the star already set clears the rating.
-        var value = track.Stars == star.Value ? 0 : star.Value;
+        var value = track.Stars == star.Value ? Stars.Unrated : star.Value;
         track.Stars = value;
         // Unrated tracks are kept out of the map, matching the 0 default when rows are built.
-        if (value == 0) ratings.Remove(track.Track.Id);
+        if (value == Stars.Unrated) ratings.Remove(track.Track.Id);
         else ratings[track.Track.Id] = value;
         library.SaveRating(track.Track.Id, value);
     }
@@ -1547,7 +1547,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// lets everything through.
     /// </summary>
     private bool Wanted(TrackViewModel track)
-        => MinimumStars <= 0 || track.Stars == 0 || track.Stars >= MinimumStars;
+        => MinimumStars <= 0 || track.Stars == Stars.Unrated || track.Stars >= MinimumStars;
 
     private void ClearPlaying()
     {

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using LanriDor.Contracts;
 
 namespace LanriDor.Player.ViewModels;
 
@@ -14,7 +15,7 @@ public class StarViewModel(TrackViewModel track, int value) : ObservableObject
     /// <summary>
     /// Only the star equal to the current rating offers clearing.
     /// </summary>
-    public string Tip => Track.Stars == Value ? "Clear the rating" : $"Rate this track {Value} of 5";
+    public string Tip => Track.Stars == Value ? "Clear the rating" : $"Rate this track {Value} of {Stars.Maximum}";
 
     public void Refresh()
     {

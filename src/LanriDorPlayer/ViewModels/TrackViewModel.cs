@@ -21,7 +21,7 @@ public partial class TrackViewModel : ObservableObject
     {
         this.track = track;
         // Five stars valued 1 to 5, each holding this track so it can read the current rating.
-        StarRow = [.. Enumerable.Range(1, 5).Select(value => new StarViewModel(this, value))];
+        StarRow = [.. Enumerable.Range(1, Contracts.Stars.Maximum).Select(value => new StarViewModel(this, value))];
     }
 
     public IReadOnlyList<StarViewModel> StarRow { get; }

@@ -17,10 +17,10 @@ public partial class VolumeViewModel : ObservableObject
         TrackCount = volume.TrackCount;
         // A full volume holds exactly 100 tracks, so only partial ones show a count: 100 gives
         // blank, 87 gives "87".
-        CountText = volume.TrackCount == 100
+        CountText = volume.TrackCount == LanriDorVolume.TrackCount
             ? string.Empty
             : volume.TrackCount.ToString();
-        IsComplete = volume.TrackCount == 100;
+        IsComplete = volume.TrackCount == LanriDorVolume.TrackCount;
     }
 
     public int Number { get; }
