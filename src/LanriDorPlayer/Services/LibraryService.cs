@@ -6,8 +6,6 @@ namespace LanriDor.Player.Services;
 
 public class LibraryService(IApiClient api, Logger logger) : ILibraryService
 {
-    private readonly IApiClient _api = api;
-
     public const int VolumeImageWidth = 96;
     public const int VolumePanelWidth = CoverWidth;
     private const int CoverWidth = 512;
@@ -16,7 +14,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     public const int ArtistImageWidth = 64;
     private const int AlbumCoverWidth = 64;
 
-    public string Authorization => _api.Authorization;
+    public string Authorization => api.Authorization;
 
     // Read at connect and at sign-in: fanart.tv is configured on the server and
     // the signed-in account is an admin.
@@ -25,13 +23,13 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     // Read at connect and at sign-in; false when the server could not be asked.
     public bool IsAdmin { get; private set; }
 
-    public Uri StreamUri(int trackId) => _api.StreamUri(trackId);
+    public Uri StreamUri(int trackId) => api.StreamUri(trackId);
 
     public async Task<bool> ConnectAsync()
     {
         // When the session cannot be restored, the settings are not read, so IsAdmin and
         // CanFetchArtwork keep whatever values they had.
-        if (!await _api.RestoreAsync())
+        if (!await api.RestoreAsync())
         {
             return false;
         }
@@ -40,11 +38,11 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     }
 
     public Task RequestCodeAsync(string destination, CancellationToken cancellation = default) =>
-        _api.RequestCodeAsync(destination, cancellation);
+        api.RequestCodeAsync(destination, cancellation);
 
     public async Task<bool> SignInAsync(string destination, string code, CancellationToken cancellation = default)
     {
-        if (!await _api.SignInAsync(destination, code, cancellation))
+        if (!await api.SignInAsync(destination, code, cancellation))
         {
             return false;
         }
@@ -58,7 +56,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
         {
             // Any failure here counts as not an admin, so a server that cannot be asked hides
             // admin features instead of failing the connect or sign-in.
-            IsAdmin = (await _api.GetAsync<SessionDto>("api/session")).IsAdmin;
+            IsAdmin = (await api.GetAsync<SessionDto>("api/session")).IsAdmin;
         }
         catch (Exception error)
         {
@@ -75,7 +73,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
         }
         try
         {
-            CanFetchArtwork = (await _api.GetAsync<ArtworkSettingsDto>("api/artwork")).Available;
+            CanFetchArtwork = (await api.GetAsync<ArtworkSettingsDto>("api/artwork")).Available;
         }
         catch (Exception error)
         {
@@ -92,7 +90,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
         {
             // GetOrNothingAsync gives null when nothing is saved; the catch adds null for a failed
             // request, so the two cases look the same to the caller.
-            return await _api.GetOrNothingAsync<PlaybackDto>(
+            return await api.GetOrNothingAsync<PlaybackDto>(
                 collectionId is null ? "api/playback" : $"api/playback?collection={collectionId}");
         }
         catch (Exception error)
@@ -107,7 +105,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     {
         try
         {
-            await _api.SendNoContentAsync(HttpMethod.Put, "api/playback", new PlaybackEditDto(trackId, position));
+            await api.SendNoContentAsync(HttpMethod.Put, "api/playback", new PlaybackEditDto(trackId, position));
         }
         catch (Exception error)
         {
@@ -120,7 +118,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     {
         try
         {
-            List<RatingDto> ratings = await _api.GetAsync<List<RatingDto>>($"api/ratings?collection={collectionId}");
+            List<RatingDto> ratings = await api.GetAsync<List<RatingDto>>($"api/ratings?collection={collectionId}");
             // A repeated track id makes ToDictionary throw, which lands in the catch below; the
             // caller then gets an empty dictionary, the same as when there are no ratings or the
             // server failed.
@@ -138,7 +136,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     {
         try
         {
-            await _api.SendNoContentAsync(HttpMethod.Put, $"api/ratings/{trackId}", new RatingEditDto(stars));
+            await api.SendNoContentAsync(HttpMethod.Put, $"api/ratings/{trackId}", new RatingEditDto(stars));
         }
         catch (Exception error)
         {
@@ -147,34 +145,34 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     });
 
     public Task<List<CollectionDto>> GetCollectionsAsync() =>
-        _api.GetAsync<List<CollectionDto>>("api/collections");
+        api.GetAsync<List<CollectionDto>>("api/collections");
 
     public Task<List<VolumeDto>> GetVolumesAsync(int? collectionId = null) =>
-        _api.GetAsync<List<VolumeDto>>("api/volumes" + Scope(collectionId));
+        api.GetAsync<List<VolumeDto>>("api/volumes" + Scope(collectionId));
 
     public Task<List<ArtistDto>> GetArtistsAsync(int? collectionId = null) =>
-        _api.GetAsync<List<ArtistDto>>("api/artists" + Scope(collectionId));
+        api.GetAsync<List<ArtistDto>>("api/artists" + Scope(collectionId));
 
     public Task<List<TrackDto>> GetVolumeTracksAsync(int volume, int? collectionId = null) =>
-        _api.GetAsync<List<TrackDto>>($"api/volumes/{volume}/tracks{Scope(collectionId)}");
+        api.GetAsync<List<TrackDto>>($"api/volumes/{volume}/tracks{Scope(collectionId)}");
 
     public Task<List<TrackDto>> GetArtistTracksAsync(int artistId, int? collectionId = null) =>
-        _api.GetAsync<List<TrackDto>>($"api/artists/{artistId}/tracks{Scope(collectionId)}");
+        api.GetAsync<List<TrackDto>>($"api/artists/{artistId}/tracks{Scope(collectionId)}");
 
     public Task<List<TrackDto>> GetCollectionTracksAsync(int collectionId) =>
-        _api.GetAsync<List<TrackDto>>($"api/collections/{collectionId}/tracks");
+        api.GetAsync<List<TrackDto>>($"api/collections/{collectionId}/tracks");
 
     public Task<Dictionary<int, TagDto>> GetCollectionTagsAsync(int collectionId) =>
         TagsAsync($"api/collections/{collectionId}/tags");
 
     public Task<List<AlbumDto>> GetCollectionAlbumsAsync(int collectionId) =>
-        _api.GetAsync<List<AlbumDto>>($"api/collections/{collectionId}/albums");
+        api.GetAsync<List<AlbumDto>>($"api/collections/{collectionId}/albums");
 
     public Task<List<AlbumDto>> GetArtistAlbumsAsync(int artistId, int? collectionId = null) =>
-        _api.GetAsync<List<AlbumDto>>($"api/artists/{artistId}/albums{Scope(collectionId)}");
+        api.GetAsync<List<AlbumDto>>($"api/artists/{artistId}/albums{Scope(collectionId)}");
 
     public Task<List<TrackDto>> GetAlbumTracksAsync(int albumId, int? collectionId = null) =>
-        _api.GetAsync<List<TrackDto>>($"api/albums/{albumId}/tracks{Scope(collectionId)}");
+        api.GetAsync<List<TrackDto>>($"api/albums/{albumId}/tracks{Scope(collectionId)}");
 
     public Task<Dictionary<int, TagDto>> GetAlbumTagsAsync(int albumId, int? collectionId = null) =>
         TagsAsync($"api/albums/{albumId}/tags{Scope(collectionId)}");
@@ -189,10 +187,10 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
         : $"?collection={collectionId}";
 
     public Task<TagDto?> GetTrackTagsAsync(int id) =>
-        _api.GetOrNothingAsync<TagDto>($"api/tracks/{id}/tags");
+        api.GetOrNothingAsync<TagDto>($"api/tracks/{id}/tags");
 
     public Task<TrackDto?> GetTrackByIdAsync(int id) =>
-        _api.GetOrNothingAsync<TrackDto>($"api/tracks/{id}");
+        api.GetOrNothingAsync<TrackDto>($"api/tracks/{id}");
 
     public Task<Dictionary<int, TagDto>> GetVolumeTagsAsync(int volume, int? collectionId = null) =>
         TagsAsync($"api/volumes/{volume}/tags{Scope(collectionId)}");
@@ -202,7 +200,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
 
     private async Task<Dictionary<int, TagDto>> TagsAsync(string path)
     {
-        List<TagDto> tags = await _api.GetAsync<List<TagDto>>(path);
+        List<TagDto> tags = await api.GetAsync<List<TagDto>>(path);
         // Unlike ratings, nothing catches here: a repeated tag id or a failed request reaches the
         // caller. An empty list gives an empty dictionary.
         return tags.ToDictionary(tag => tag.Id);
@@ -253,7 +251,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
 
     private async Task<Avalonia.Media.Imaging.Bitmap?> ImageAsync(string path, int width)
     {
-        byte[]? bytes = await _api.GetBytesAsync(path);
+        byte[]? bytes = await api.GetBytesAsync(path);
         // An absent or empty body means no picture, and it is not handed to the decoder.
         if (bytes is null || bytes.Length == 0)
         {
@@ -280,10 +278,10 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     // so those cached pictures are forgotten.
     public async Task<TrackDto> SaveTrackAsync(int id, TrackEditDto edit)
     {
-        TrackDto changed = await _api.SendAsync<TrackDto>(HttpMethod.Put, $"api/tracks/{id}", edit);
+        TrackDto changed = await api.SendAsync<TrackDto>(HttpMethod.Put, $"api/tracks/{id}", edit);
         // This runs only after the PUT returns, because the album and artist ids are taken from
         // the saved track.
-        _api.ForgetArtwork(
+        api.ForgetArtwork(
             $"api/tracks/{id}/cover",
             $"api/albums/{changed.AlbumId}/cover",
             $"api/artists/{changed.ArtistId}/image",
@@ -294,17 +292,17 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
 
     // How many files the delete moved.
     public async Task<int> DeleteTrackAsync(int id) =>
-        (await _api.SendAsync<DeleteResultDto>(HttpMethod.Delete, $"api/tracks/{id}", null)).Moved;
+        (await api.SendAsync<DeleteResultDto>(HttpMethod.Delete, $"api/tracks/{id}", null)).Moved;
 
     public void ForgetArtwork() =>
-        _api.ForgetArtwork();
+        api.ForgetArtwork();
 
     /// <summary>
     /// The same path serves two purposes: a GET returns the plan, while FillAsync streams the fill
     /// itself.
     /// </summary>
     public Task<FillPlanDto> PlanFillAsync() =>
-        _api.GetAsync<FillPlanDto>("api/fill");
+        api.GetAsync<FillPlanDto>("api/fill");
 
     /// <summary>
     /// Each admin job streams progress reports into the given IProgress and completes with the
@@ -312,32 +310,32 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     /// </summary>
     public Task<RunResultDto> RunAsync(IProgress<RunProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<RunProgressDto, RunResultDto>("api/run", progress, cancellation);
+        return api.StreamAsync<RunProgressDto, RunResultDto>("api/run", progress, cancellation);
     }
 
     public Task<FillResultDto> FillAsync(IProgress<FillProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<FillProgressDto, FillResultDto>("api/fill", progress, cancellation);
+        return api.StreamAsync<FillProgressDto, FillResultDto>("api/fill", progress, cancellation);
     }
 
     public Task<ScanResultDto> ScanAsync(IProgress<ScanProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<ScanProgressDto, ScanResultDto>("api/scan", progress, cancellation);
+        return api.StreamAsync<ScanProgressDto, ScanResultDto>("api/scan", progress, cancellation);
     }
 
     public Task<ListRepairResultDto> RepairListsAsync(IProgress<ListRepairProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<ListRepairProgressDto, ListRepairResultDto>("api/lists/repair", progress, cancellation);
+        return api.StreamAsync<ListRepairProgressDto, ListRepairResultDto>("api/lists/repair", progress, cancellation);
     }
 
     public Task<AlbumRepairResultDto> RepairAlbumsAsync(IProgress<AlbumRepairProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<AlbumRepairProgressDto, AlbumRepairResultDto>("api/albums/repair", progress, cancellation);
+        return api.StreamAsync<AlbumRepairProgressDto, AlbumRepairResultDto>("api/albums/repair", progress, cancellation);
     }
 
     public Task<ArtistArtResultDto> FetchArtistArtAsync(IProgress<ArtistArtProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<ArtistArtProgressDto, ArtistArtResultDto>("api/artwork/artists", progress, cancellation);
+        return api.StreamAsync<ArtistArtProgressDto, ArtistArtResultDto>("api/artwork/artists", progress, cancellation);
     }
 
     // What, if anything, is changing the library at the moment. Null also when
@@ -346,7 +344,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
     {
         try
         {
-            return await _api.GetOrNothingAsync<JobDto>("api/jobs");
+            return await api.GetOrNothingAsync<JobDto>("api/jobs");
         }
         catch (Exception error)
         {
@@ -355,28 +353,28 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
         }
     }
 
-    public Task CancelJobAsync() => _api.CancelJobAsync();
+    public Task CancelJobAsync() => api.CancelJobAsync();
 
     /// <summary>
     /// As with fill, a GET here lists what needs attention, and SweepAttentionAsync streams the
     /// sweep on the same path.
     /// </summary>
-    public Task<AttentionListDto> GetAttentionAsync() => _api.GetAsync<AttentionListDto>("api/attention");
+    public Task<AttentionListDto> GetAttentionAsync() => api.GetAsync<AttentionListDto>("api/attention");
 
     public Task<AttentionResultDto> SweepAttentionAsync(IProgress<AttentionProgressDto> progress, CancellationToken cancellation)
     {
-        return _api.StreamAsync<AttentionProgressDto, AttentionResultDto>("api/attention", progress, cancellation);
+        return api.StreamAsync<AttentionProgressDto, AttentionResultDto>("api/attention", progress, cancellation);
     }
 
     // Looks an album up by a track's artist and title. Null when nothing matched.
     public Task<AlbumMatchDto?> LookUpAlbumAsync(string artist, string title) =>
-        _api.GetOrNothingAsync<AlbumMatchDto>(
+        api.GetOrNothingAsync<AlbumMatchDto>(
             "api/lookup/recording?artist=" + Uri.EscapeDataString(artist)
             + "&title=" + Uri.EscapeDataString(title));
 
     // The same lookup by the album's name. Null when nothing matched.
     public Task<AlbumMatchDto?> FindAlbumByNameAsync(string artist, string albumTitle) =>
-        _api.GetOrNothingAsync<AlbumMatchDto>(
+        api.GetOrNothingAsync<AlbumMatchDto>(
             "api/lookup/album?artist=" + Uri.EscapeDataString(artist)
             + "&album=" + Uri.EscapeDataString(albumTitle));
 
@@ -387,7 +385,7 @@ public class LibraryService(IApiClient api, Logger logger) : ILibraryService
         // query.
         string scope = string.IsNullOrEmpty(releaseGroupId) ? string.Empty
             : "&releaseGroupId=" + Uri.EscapeDataString(releaseGroupId);
-        return _api.GetAsync<CoverDto>(
+        return api.GetAsync<CoverDto>(
             $"api/lookup/cover?artist={Uri.EscapeDataString(artist)}&album={Uri.EscapeDataString(albumTitle)}{scope}");
     }
 }
