@@ -94,7 +94,7 @@ public partial class MainWindow : Window
 
 	private void BringTrackIntoView(TrackViewModel track)
 	{
-		var target = ViewModel?.IsGridView == true ? (ItemsControl)TracksGrid : TracksList;
+		var target = ViewModel?.IsGridView == true ? TracksGrid : TracksList;
 		target.ScrollIntoView(track);
 	}
 
