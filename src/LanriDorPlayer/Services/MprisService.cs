@@ -31,7 +31,7 @@ public class MprisService : IMprisService, System.IDisposable
     private const string PropertiesInterface = "org.freedesktop.DBus.Properties";
 
     // MPRIS measures time in microseconds.
-    private const double Micro = 1_000_000;
+    private const double MicrosecondsPerSecond = 1_000_000;
 
     private readonly Logger logger;
     private Connection? connection;
@@ -188,7 +188,7 @@ public class MprisService : IMprisService, System.IDisposable
             using var writer = bus.GetMessageWriter();
             writer.WriteSignalHeader(null, ObjectPath, PlayerInterface, "Seeked", "x");
             // Seconds to microseconds, truncated: 12.3456789 becomes 12345678.
-            writer.WriteInt64((long)(position * Micro));
+            writer.WriteInt64((long)(position * MicrosecondsPerSecond));
             bus.TrySendMessage(writer.CreateMessage());
         }
         catch (System.Exception e)
@@ -227,7 +227,7 @@ public class MprisService : IMprisService, System.IDisposable
         if (track is null) return metadata;
         metadata["xesam:title"] = new(track.Title);
         metadata["xesam:album"] = new(track.Album);
-        metadata["mpris:length"] = new((long)(track.Length * Micro));
+        metadata["mpris:length"] = new((long)(track.Length * MicrosecondsPerSecond));
         // xesam:artist is a list of strings, so the single artist is wrapped in one.
         metadata["xesam:artist"] = Variant.FromArray(new Array<string>(new[] { track.Artist }));
         // An empty or null art URL leaves the key out rather than sending an empty string.
@@ -266,7 +266,7 @@ public class MprisService : IMprisService, System.IDisposable
             "Shuffle" => new(false),
             "Volume" => new(state.Volume),
             "Metadata" => Variant.FromDict(Metadata(state.Track)),
-            "Position" => new((long)(state.Position * Micro)),
+            "Position" => new((long)(state.Position * MicrosecondsPerSecond)),
             "CanGoNext" => new(state.CanGoNext),
             "CanGoPrevious" => new(state.CanGoPrevious),
             "CanPlay" => new(state.Track is not null),
@@ -415,14 +415,14 @@ public class MprisService : IMprisService, System.IDisposable
                 // 30 s, passed on unclamped even below zero.
                 case "Seek":
                     // Seek is relative; SeekRequested is not.
-                    owner.SeekRequested?.Invoke(owner, owner.state.Position + reader.ReadInt64() / Micro);
+                    owner.SeekRequested?.Invoke(owner, owner.state.Position + reader.ReadInt64() / MicrosecondsPerSecond);
                     break;
                 case "SetPosition":
                 {
                     // A request addressed at a track that is no longer playing is stale
                     // and must not move the one that is.
                     string path = reader.ReadObjectPath().ToString();
-                    double position = reader.ReadInt64() / Micro;
+                    double position = reader.ReadInt64() / MicrosecondsPerSecond;
                     if (path == TrackPath(owner.state.Track))
                     {
                         owner.SeekRequested?.Invoke(owner, position);
